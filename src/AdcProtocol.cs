@@ -17,6 +17,14 @@ namespace PC_MAIN
         public int Count { get { return Samples.Length / 8; } }
     }
 
+    /// <summary>
+    /// Frame type codes in header byte 5. Type 1 frames carry sample sets.
+    /// </summary>
+    internal static class PacketType
+    {
+        public const byte Adc = 1;
+    }
+
     internal sealed class AdcProtocol
     {
         private static readonly uint[] CrcTable = BuildCrcTable();

@@ -576,7 +576,7 @@ namespace PC_MAIN
             header.Controls.Add(headerActions, 1, 0);
             root.Controls.Add(header, 0, 0);
 
-            var connection = new CardPanel { Dock = DockStyle.Fill, AutoSize = true, Margin = new Padding(0, 0, 0, 8), Padding = new Padding(10, 5, 10, 5) };
+            var connection = new StudioCard { Dock = DockStyle.Fill, AutoSize = true, Margin = new Padding(0, 0, 0, 8), Padding = new Padding(10, 5, 10, 5) };
             var connectionFlow = DesktopLayout.Flow(true);
             ports = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 112, Margin = new Padding(0, 4, 8, 4) };
             refreshButton = ButtonOf("刷新", 62, false); connectButton = ButtonOf("连接设备", 100, true);
@@ -686,7 +686,7 @@ namespace PC_MAIN
 
         private Control BuildConfigCard()
         {
-            var card = new CardPanel { Dock = DockStyle.Fill, Margin = new Padding(0, 0, 8, 8), Padding = new Padding(12, 8, 12, 8) };
+            var card = new StudioCard { Dock = DockStyle.Fill, Margin = new Padding(0, 0, 8, 8), Padding = new Padding(12, 8, 12, 8) };
             var layout = AutoRows(7);
             Label title = LabelOf("设备参数", 11f, Ink, true); title.AutoSize = true; title.Dock = DockStyle.Top;
             layout.Controls.Add(title, 0, 0);
@@ -726,7 +726,7 @@ namespace PC_MAIN
 
         private Control BuildStateCard()
         {
-            var card = new CardPanel { Dock = DockStyle.Fill, Margin = new Padding(0, 0, 0, 8), Padding = new Padding(12, 8, 12, 8) };
+            var card = new StudioCard { Dock = DockStyle.Fill, Margin = new Padding(0, 0, 0, 8), Padding = new Padding(12, 8, 12, 8) };
             var layout = AutoRows(6);
             Label title = LabelOf("设备状态与指示灯", 11f, Ink, true); title.AutoSize = true; title.Dock = DockStyle.Top;
             layout.Controls.Add(title, 0, 0);

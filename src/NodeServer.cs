@@ -17,7 +17,7 @@ namespace PC_MAIN {
    // Everything is checked before Clear, so bad input leaves the current nodes unchanged.
    lock(gate){if(listener!=null||recorder!=null||draining)throw new InvalidOperationException("请先停止服务和记录，再导入工程。");var next=profiles.ToArray();if(next.Length>16)throw new ArgumentException("最多 16 个节点。");foreach(var p in next)p.Validate();if(next.Select(p=>p.IP).Distinct().Count()!=next.Length)throw new ArgumentException("IP 重复。");nodes.Clear();foreach(var p in next)nodes.Add(p.IP,new AcquisitionNode(p));}
   }
-  public void Update(NodeProfile profile){AcquisitionNode n;lock(gate){if(recorder!=null||draining)throw new InvalidOperationException("记录期间锁定测量参数；请先停止记录。");if(!nodes.TryGetValue(profile.IP,out n))throw new System.IO.IOException("节点不存在。");n.SetProfile(profile);}Notice("参数已更新："+profile.Name+" / "+profile.IP);}
+  public void Update(NodeProfile profile,string ip=null){AcquisitionNode n;lock(gate){if(recorder!=null||draining)throw new InvalidOperationException("记录期间锁定测量参数；请先停止记录。");if(!nodes.TryGetValue(ip??profile.IP,out n))throw new System.IO.IOException("节点不存在。");n.SetProfile(profile);}Notice("参数已更新："+profile.Name+" / "+profile.IP);}
   public void AddProfile(NodeProfile profile){profile.Validate();lock(gate){if(recorder!=null||draining)throw new InvalidOperationException("记录期间不能手动添加节点。");if(nodes.Count>=16||nodes.ContainsKey(profile.IP))throw new ArgumentException("节点已存在或已达到 16 个。");nodes.Add(profile.IP,new AcquisitionNode(profile));}}
   public void Remove(string ip){lock(gate){if(recorder!=null||draining||connections.ContainsKey(ip))throw new InvalidOperationException("请先断开节点并停止记录。");nodes.Remove(ip);}}
   /// <summary>

@@ -32,9 +32,9 @@ namespace PC_MAIN
         [DataMember] public string Notes = "";
         [DataMember] public string WiringDescription = "";
         /// <summary>
-        /// This relies on the enum order: every mode from QuarterBridge onward counts as strain.
+        /// This relies on the enum order: every mode from LinearStrain onward counts as strain.
         /// </summary>
-        public bool IsStrain { get { return Mode >= MeasurementMode.QuarterBridge; } }
+        public bool IsStrain { get { return Mode >= MeasurementMode.LinearStrain; } }
         public string Unit { get { return IsStrain ? "με" : (Mode == MeasurementMode.VoltageMv ? "mV" : (Mode == MeasurementMode.BridgeMvV ? "mV/V" : "count")); } }
         /// <summary>
         /// VoltageMv channels are usable without confirmation; every other mode needs Confirmed.
