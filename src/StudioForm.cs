@@ -148,9 +148,11 @@ namespace PC_MAIN
             if (busy || closing) return;
             busy = true;
             RefreshState();
+            SetStatus("正在" + operation + "…");
             try
             {
                 await action();
+                if (!closing) SetStatus(operation + "：完成。");
             }
             catch (Exception ex)
             {
@@ -243,7 +245,7 @@ namespace PC_MAIN
         {
             uint hz = (uint)rate.Value;
             await server.SetRate(SelectedNode().IP, hz);
-            SetStatus("采样率已确认：" + selectedIp + " → " + hz + " SPS");
+            Log("采样率已确认：" + selectedIp + " → " + hz + " SPS");
         }
 
         private void EditChannel()
@@ -359,7 +361,7 @@ namespace PC_MAIN
                 string output = dialog.FileName;
                 var token = closingToken.Token;
                 await Task.Run(() => { using (var reader = new CaptureReader(file)) reader.ExportCsv(output, token); });
-                SetStatus("CSV 已导出：" + output + "（元数据 " + output + ".metadata.json）");
+                Log("CSV 已导出：" + output + "（元数据 " + output + ".metadata.json）");
             }
         }
 
@@ -386,11 +388,10 @@ namespace PC_MAIN
         {
             if (closing) return;
             bool node = selectedIp != null && server.Nodes.Any(n => n.IP == selectedIp);
-            bool listening = server.Listening, recording = server.Recording;
+            bool listening = server.Listening;
             serverButton.Text = listening ? "停止服务" : "启动服务";
-            recordButton.Text = recording ? "停止记录" : "开始记录";
-            serverButton.Enabled = recordButton.Enabled = addButton.Enabled = rosetteButton.Enabled = openButton.Enabled = !busy;
-            importProjectButton.Enabled = !busy && !listening && !recording;
+            recordButton.Text = server.Recording ? "停止记录" : "开始记录";
+            serverButton.Enabled = recordButton.Enabled = importProjectButton.Enabled = addButton.Enabled = rosetteButton.Enabled = openButton.Enabled = !busy;
             listenAddress.Enabled = listenPort.Enabled = !busy && !listening;
             editButton.Enabled = removeButton.Enabled = disconnectButton.Enabled = rateButton.Enabled = node && !busy;
             channelButton.Enabled = csvButton.Enabled = tareButton.Enabled = untareButton.Enabled = ackButton.Enabled = node && !busy;
