@@ -644,6 +644,7 @@ namespace PC_MAIN
         private static DataGridView GridOf(string[] columns)
         {
             DataGridView grid = StudioTheme.Grid();
+            grid.RowTemplate.Height = 22;
             foreach (string column in columns) grid.Columns.Add(column, column);
             foreach (DataGridViewColumn column in grid.Columns) column.SortMode = DataGridViewColumnSortMode.NotSortable;
             return grid;
@@ -712,8 +713,8 @@ namespace PC_MAIN
             nodeGrid = GridOf(NodeColumns);
             nodeGrid.Columns[0].FillWeight = nodeGrid.Columns[1].FillWeight = 150;
             var liveBody = StudioTheme.Table(1, 2);
-            liveBody.RowStyles.Add(new RowStyle(SizeType.Percent, 40f));
-            liveBody.RowStyles.Add(new RowStyle(SizeType.Percent, 60f));
+            liveBody.RowStyles.Add(new RowStyle(SizeType.Percent, 59f));
+            liveBody.RowStyles.Add(new RowStyle(SizeType.Percent, 41f));
             liveBody.Controls.Add(Card(Tools(FlowLabel("采集节点", 11f), addButton, editButton, removeButton, disconnectButton,
                 DesktopLayout.Group(FlowLabel("采样率 SPS"), rate), rateButton), nodeGrid), 0, 0);
 
@@ -723,10 +724,10 @@ namespace PC_MAIN
             liveUnit = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 90, Margin = new Padding(0, 7, 8, 4) };
             liveChart = new EnvelopeChart();
             lower.Controls.Add(Card(Tools(FlowLabel("实时曲线 · 最近 10 s", 11f), DesktopLayout.Group(FlowLabel("单位"), liveUnit)), liveChart), 0, 0);
-            channelButton = StudioTheme.Button("通道设置", true, 88); csvButton = StudioTheme.Button("导入 K/B CSV", false, 110);
-            tareButton = StudioTheme.Button("清零", false, 72); untareButton = StudioTheme.Button("取消清零", false, 84);
+            channelButton = StudioTheme.Button("通道设置", true, 80); csvButton = StudioTheme.Button("导入 K/B CSV", false, 100);
+            tareButton = StudioTheme.Button("清零", false, 56); untareButton = StudioTheme.Button("取消清零", false, 76);
             allChannels = new CheckBox { Text = "全部通道", AutoSize = true, Margin = new Padding(0, 9, 8, 4) };
-            ackButton = StudioTheme.Button("确认报警", false, 84); rosetteButton = StudioTheme.Button("应变花设置", false, 96);
+            ackButton = StudioTheme.Button("确认报警", false, 76); rosetteButton = StudioTheme.Button("应变花设置", false, 88);
             channelGrid = GridOf(ChannelColumns);
             channelGrid.Columns[1].FillWeight = channelGrid.Columns[10].FillWeight = 160;
             channelGrid.Columns[2].FillWeight = 60;
@@ -764,7 +765,7 @@ namespace PC_MAIN
             nodeSummary = new ToolStripStatusLabel { ForeColor = StudioTheme.Muted };
             status.Items.Add(statusText); status.Items.Add(nodeSummary);
             root.Controls.Add(status, 0, 3);
-            DesktopLayout.Finish(this, 1280, 820);
+            DesktopLayout.Finish(this, 1280, 970);
         }
     }
 }
