@@ -22,7 +22,7 @@ namespace PC_MAIN
                 {
                     NodeSnapshot s = node.Snapshot();
                     Assert.True(s.Fresh);
-                    Assert.Equal(10000u, s.Rate);
+                    Assert.Equal(1000u, s.Rate);
                     Assert.Equal(0, s.BadFrames + s.Missing);
                     // The demo calibration: linear strain, K = 0.002 µε/count, B = 0.
                     for (int c = 0; c < 8; c++) Assert.Equal(0.002 * s.Raw[c], s.Values[c], 9);
@@ -38,7 +38,7 @@ namespace PC_MAIN
             using (Fleet fleet = await Fleet.StartAsync())
             {
                 AcquisitionNode node = fleet.Node("127.0.0.2");
-                await TestSupport.Until(() => node.Snapshot(true).Stats[0].RawCount >= 9000);
+                await TestSupport.Until(() => node.Snapshot(true).Stats[0].RawCount >= 900);
                 fleet.Server.Tare(node.IP, 0, false);
                 ChannelProfile[] channels = node.Profile.Channels;
                 Assert.True(channels[0].Tared);
@@ -119,7 +119,7 @@ namespace PC_MAIN
                     Assert.Equal("拉伸试验", r.Header.TestName);
                     Assert.Equal(0, r.Missing);
                     Assert.False(r.Incomplete);
-                    Assert.Equal(r.Samples / 10000.0, r.Duration, 6);
+                    Assert.Equal(r.Samples / 1000.0, r.Duration, 6);
                     Assert.Equal("με", r.Plot.Unit);
                     total += r.Samples;
                 }

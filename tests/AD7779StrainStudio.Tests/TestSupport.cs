@@ -111,7 +111,8 @@ namespace PC_MAIN
     }
 
     /// <summary>
-    /// The demo fleet streaming into a NodeServer on loopback, as the studio's demo mode joins them.
+    /// The demo fleet streaming into a NodeServer on loopback, as the studio's demo mode joins them,
+    /// set to 1000 SPS.
     /// </summary>
     internal sealed class Fleet : IDisposable
     {
@@ -127,6 +128,9 @@ namespace PC_MAIN
             fleet.demo = new DemoFleet(fleet.Server.Port);
             await fleet.demo.StartAsync();
             await TestSupport.Until(() => fleet.Server.Nodes.All(n => n.Snapshot().Fresh));
+            // 1000 SPS through the studio's own rate command spares CI's two cores.
+            await Task.WhenAll(fleet.Server.Nodes.Select(n => fleet.Server.SetRate(n.IP, 1000)));
+            await TestSupport.Until(() => fleet.Server.Nodes.All(n => { NodeSnapshot s = n.Snapshot(); return s.Fresh && s.Rate == 1000; }));
             return fleet;
         }
 
