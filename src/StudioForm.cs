@@ -416,7 +416,8 @@ namespace PC_MAIN
             if (selectedIp == null || !nodes.Any(n => n.IP == selectedIp)) selectedIp = nodes.Length == 0 ? null : nodes[0].IP;
             for (int i = 0; i < nodes.Length; i++)
             {
-                NodeSnapshot s = nodes[i].Snapshot();
+                // The selected node's snapshot also carries the 1 s statistics for the channel table.
+                NodeSnapshot s = nodes[i].Snapshot(nodes[i].IP == selectedIp);
                 snapshots[nodes[i].IP] = s;
                 string state = !s.Connected ? "离线" : !s.Fresh ? "无新鲜数据" : s.RecentLoss ? "近期丢样" : "在线";
                 Show(nodeGrid.Rows[i], new object[] {
@@ -430,7 +431,7 @@ namespace PC_MAIN
             filling = false;
             int online = snapshots.Values.Count(s => s.Fresh);
             nodeSummary.Text = online + " / " + nodes.Length + " 节点在线";
-            RefreshLive(nodes.FirstOrDefault(n => n.IP == selectedIp));
+            RefreshLive(nodes.FirstOrDefault(n => n.IP == selectedIp), snapshots);
             RefreshRosette(snapshots);
             serverState.Text = server.Listening ? "● 监听中 " + project.ListenAddress + ":" + server.Port : "● 服务未启动";
             serverState.ForeColor = server.Listening ? StudioTheme.Green : StudioTheme.Muted;
@@ -441,10 +442,10 @@ namespace PC_MAIN
             recordState.ForeColor = r != null && (r.Error != null || r.Lost > 0) ? StudioTheme.Red : server.Recording ? StudioTheme.Green : StudioTheme.Muted;
         }
 
-        private void RefreshLive(AcquisitionNode node)
+        private void RefreshLive(AcquisitionNode node, Dictionary<string, NodeSnapshot> snapshots)
         {
             if (node == null) { liveChart.SetFrame(null); return; }
-            NodeSnapshot s = node.Snapshot(true);
+            NodeSnapshot s = snapshots[node.IP];
             string key = node.IP + "|" + string.Join(",", s.Profile.Channels.Select(c => c.Enabled + c.Unit + c.Ready));
             if (key != liveUnitsKey) { FillUnits(liveUnit, s.Profile, null); liveUnitsKey = key; }
             string unit = liveUnit.SelectedItem as string ?? "";
