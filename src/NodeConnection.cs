@@ -105,7 +105,14 @@ namespace PC_MAIN
                     int wait = (first ? 10000 : 5000) - (int)Math.Min(int.MaxValue, alive.ElapsedMilliseconds);
                     if (wait <= 0) throw new TimeoutException("持续未收到有效 V3 帧。");
                     Task<int> read = stream.ReadAsync(buffer, 0, buffer.Length);
-                    Task done = await Task.WhenAny(read, Task.Delay(wait)).ConfigureAwait(false);
+                    // The silence timer is cancelled once the read ends, so thousands of reads a
+                    // second do not pile up live timers.
+                    Task done;
+                    using (var silence = new CancellationTokenSource())
+                    {
+                        done = await Task.WhenAny(read, Task.Delay(wait, silence.Token)).ConfigureAwait(false);
+                        silence.Cancel();
+                    }
                     if (done != read) throw new TimeoutException(first ? "节点超过 10 秒无数据。" : "连接后 5 秒内没有有效 V3 帧。");
                     int n = await read.ConfigureAwait(false);
                     // A zero-byte read means the node closed the connection.
