@@ -124,7 +124,7 @@ namespace PC_MAIN
             exportButton.Click += async delegate { await RunAsync("导出 CSV", ExportCsvAsync); };
             historyUnit.SelectedIndexChanged += async delegate
             {
-                if (!filling && historyFile != null) await RunAsync("读取记录", () => LoadHistoryAsync(historyUnit.SelectedItem as string));
+                if (!filling && historyFile != null) await RunAsync("读取记录", () => LoadHistoryAsync(historyFile, historyUnit.SelectedItem as string));
             };
             liveUnit.SelectedIndexChanged += delegate { if (!filling) RefreshView(); };
             nodeGrid.SelectionChanged += delegate
@@ -325,23 +325,25 @@ namespace PC_MAIN
 
         private async Task OpenHistoryAsync()
         {
+            string file;
             using (var dialog = new OpenFileDialog { Filter = "原始记录 (*.ad7d)|*.ad7d", Title = "打开原始记录" })
             {
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
-                historyFile = dialog.FileName;
+                file = dialog.FileName;
             }
-            await LoadHistoryAsync(null);
+            await LoadHistoryAsync(file, null);
         }
 
         /// <summary>
-        /// Loads off the UI thread; closing the window cancels the scan.
+        /// Loads off the UI thread; closing the window cancels the scan. Only a file that loads
+        /// replaces the one that export and the unit list use.
         /// </summary>
-        private async Task LoadHistoryAsync(string unit)
+        internal async Task LoadHistoryAsync(string file, string unit)
         {
-            string file = historyFile;
             int width = historyChart.ClientSize.Width;
             var token = closingToken.Token;
             HistoryResult result = await Task.Run(() => HistoryLoader.Load(file, 0, 0, width, token, unit));
+            historyFile = file;
             historyChart.SetFrame(result.Plot);
             historyChart.ResetZoom();
             FillUnits(historyUnit, result.Header.Profile, result.Plot.Unit);
@@ -646,6 +648,12 @@ namespace PC_MAIN
         {
             DataGridView grid = StudioTheme.Grid();
             grid.RowTemplate.Height = 22;
+            // A low header and no margin leave room for all 16 node rows and all 8 channel rows.
+            grid.ColumnHeadersHeight = 26;
+            grid.Margin = new Padding(0);
+            // Fill columns need no horizontal bar; with both, Mono's grid toggles them on every
+            // paint and starves the window's other paints.
+            grid.ScrollBars = ScrollBars.Vertical;
             foreach (string column in columns) grid.Columns.Add(column, column);
             foreach (DataGridViewColumn column in grid.Columns) column.SortMode = DataGridViewColumnSortMode.NotSortable;
             return grid;
@@ -695,9 +703,18 @@ namespace PC_MAIN
             serverState = FlowLabel("");
             importProjectButton = StudioTheme.Button("导入工程", false, 92);
             recordButton = StudioTheme.Button("开始记录", true, 96);
-            recordState = FlowLabel("");
-            toolbar.Controls.Add(Tools(DesktopLayout.Group(FlowLabel("监听地址"), listenAddress, FlowLabel("端口"), listenPort),
-                serverButton, serverState, importProjectButton, recordButton, recordState));
+            // The record state's long text fills the rest of one row, so it never moves the page
+            // below; AutoEllipsis cuts only the folder at its end.
+            recordState = StudioTheme.Label("", 9f);
+            recordState.Dock = DockStyle.Fill; recordState.AutoEllipsis = true; recordState.UseMnemonic = false;
+            var toolRow = StudioTheme.Table(2, 1);
+            toolRow.AutoSize = true;
+            toolRow.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            toolRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+            toolRow.Controls.Add(DesktopLayout.Group(DesktopLayout.Group(FlowLabel("监听地址"), listenAddress, FlowLabel("端口"), listenPort),
+                serverButton, serverState, importProjectButton, recordButton), 0, 0);
+            toolRow.Controls.Add(recordState, 1, 0);
+            toolbar.Controls.Add(toolRow);
             root.Controls.Add(toolbar, 0, 1);
 
             var tabs = new TabControl { Dock = DockStyle.Fill };
@@ -720,24 +737,26 @@ namespace PC_MAIN
                 DesktopLayout.Group(FlowLabel("采样率 SPS"), rate), rateButton), nodeGrid), 0, 0);
 
             var lower = StudioTheme.Table(2, 1);
-            lower.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 42f));
-            lower.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 58f));
+            lower.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 35f));
+            lower.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 65f));
             liveUnit = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 90, Margin = new Padding(0, 7, 8, 4) };
             liveChart = new EnvelopeChart();
             lower.Controls.Add(Card(Tools(FlowLabel("实时曲线 · 最近 10 s", 11f), DesktopLayout.Group(FlowLabel("单位"), liveUnit)), liveChart), 0, 0);
             channelButton = StudioTheme.Button("通道设置", true, 80); csvButton = StudioTheme.Button("导入 K/B CSV", false, 100);
-            tareButton = StudioTheme.Button("清零", false, 56); untareButton = StudioTheme.Button("取消清零", false, 76);
+            tareButton = StudioTheme.Button("清零", false, 76); untareButton = StudioTheme.Button("取消清零", false, 76);
             allChannels = new CheckBox { Text = "全部通道", AutoSize = true, Margin = new Padding(0, 9, 8, 4) };
             ackButton = StudioTheme.Button("确认报警", false, 76); rosetteButton = StudioTheme.Button("应变花设置", false, 88);
             channelGrid = GridOf(ChannelColumns);
-            channelGrid.Columns[1].FillWeight = channelGrid.Columns[10].FillWeight = 160;
-            channelGrid.Columns[2].FillWeight = 60;
+            channelGrid.Columns[0].FillWeight = 60; channelGrid.Columns[1].FillWeight = 130;
+            channelGrid.Columns[2].FillWeight = 70; channelGrid.Columns[10].FillWeight = 120;
             for (int c = 0; c < 8; c++) channelGrid.Rows.Add();
+            // Fixed heights (two lines here, three for the history info) keep the tables in place
+            // whatever the text.
             rosetteText = StudioTheme.Label("", 9f);
             rosetteText.Margin = new Padding(0, 6, 0, 0);
+            rosetteText.Dock = DockStyle.Fill; rosetteText.Height = 38;
             lower.Controls.Add(Card(Tools(FlowLabel("通道", 11f), channelButton, csvButton, tareButton, untareButton, allChannels, ackButton, rosetteButton),
                 channelGrid, rosetteText), 1, 0);
-            DesktopLayout.WrapText(rosetteText, lower, 280);
             liveBody.Controls.Add(lower, 0, 1);
             live.Controls.Add(liveBody);
 
@@ -747,9 +766,9 @@ namespace PC_MAIN
             historyChart = new EnvelopeChart();
             historyInfo = StudioTheme.Label("打开 .ad7d 原始记录文件以查看波形。", 9f);
             historyInfo.ForeColor = StudioTheme.Muted;
+            historyInfo.Dock = DockStyle.Fill; historyInfo.Height = 56;
             StudioCard historyCard = Card(Tools(FlowLabel("原始记录回放", 11f), openButton, DesktopLayout.Group(FlowLabel("单位"), historyUnit), exportButton),
                 historyChart, historyInfo);
-            DesktopLayout.WrapText(historyInfo, historyCard, 24);
             history.Controls.Add(historyCard);
 
             logBox = new TextBox

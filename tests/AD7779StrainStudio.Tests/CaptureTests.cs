@@ -12,7 +12,7 @@ namespace PC_MAIN
         /// <summary>
         /// Ten full packets from one node, written by the recorder as the server hands them on.
         /// </summary>
-        private static async Task<string> RecordAsync()
+        internal static async Task<string> RecordAsync()
         {
             NodeProfile profile = NodeProfile.Create("10.2.0.5");
             var project = new AcquisitionProject();

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -32,7 +33,7 @@ namespace PC_MAIN
                 for (int x = 0; x < image.Width; x++)
                     for (int y = 0; y < image.Height; y++)
                         if (image.GetPixel(x, y).ToArgb() == trace.ToArgb()) count++;
-                Assert.True(count > 200, "trace pixels: " + count);
+                Assert.True(count > 100, "trace pixels: " + count);
             }
             Assert.False(File.Exists(Path.Combine(data, "project.json")));
         }
@@ -69,6 +70,24 @@ namespace PC_MAIN
             Assert.IsType<ArgumentException>(failed.InnerException);
             File.WriteAllText(Path.Combine(data, "project.json"), "{ not json");
             Assert.ThrowsAny<Exception>(() => TestSupport.RunForm(() => new StudioForm(data, false, false), form => Task.FromResult(0)));
+        }
+
+        [Fact]
+        public async Task AFailedOpenKeepsThePreviousCapture()
+        {
+            string good = await CaptureTests.RecordAsync();
+            string bad = Path.Combine(TestSupport.TempDir(), "bad.ad7d");
+            File.WriteAllText(bad, "not a capture");
+            string data = TestSupport.TempDir();
+            ProjectFiles.Save(Path.Combine(data, "project.json"), new AcquisitionProject { ListenAddress = "127.0.0.1", ListenPort = TestSupport.FreePort() });
+            // The file that export and the unit list read.
+            FieldInfo history = typeof(StudioForm).GetField("historyFile", BindingFlags.NonPublic | BindingFlags.Instance);
+            TestSupport.RunForm(() => new StudioForm(data, false, true), async form =>
+            {
+                await form.LoadHistoryAsync(good, null);
+                await Assert.ThrowsAsync<InvalidDataException>(() => form.LoadHistoryAsync(bad, null));
+                Assert.Equal(good, history.GetValue(form));
+            });
         }
 
         [Fact]
