@@ -737,8 +737,8 @@ namespace PC_MAIN
                 DesktopLayout.Group(FlowLabel("采样率 SPS"), rate), rateButton), nodeGrid), 0, 0);
 
             var lower = StudioTheme.Table(2, 1);
-            lower.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 35f));
-            lower.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 65f));
+            lower.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 32f));
+            lower.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 68f));
             liveUnit = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 90, Margin = new Padding(0, 7, 8, 4) };
             liveChart = new EnvelopeChart();
             lower.Controls.Add(Card(Tools(FlowLabel("实时曲线 · 最近 10 s", 11f), DesktopLayout.Group(FlowLabel("单位"), liveUnit)), liveChart), 0, 0);
@@ -747,8 +747,9 @@ namespace PC_MAIN
             allChannels = new CheckBox { Text = "全部通道", AutoSize = true, Margin = new Padding(0, 9, 8, 4) };
             ackButton = StudioTheme.Button("确认报警", false, 76); rosetteButton = StudioTheme.Button("应变花设置", false, 88);
             channelGrid = GridOf(ChannelColumns);
-            channelGrid.Columns[0].FillWeight = 60; channelGrid.Columns[1].FillWeight = 130;
-            channelGrid.Columns[2].FillWeight = 70; channelGrid.Columns[10].FillWeight = 120;
+            // Value columns keep room for values such as "-1234.56" or "-104236".
+            channelGrid.Columns[0].FillWeight = 60; channelGrid.Columns[1].FillWeight = 120;
+            channelGrid.Columns[2].FillWeight = 75; channelGrid.Columns[10].FillWeight = 90;
             for (int c = 0; c < 8; c++) channelGrid.Rows.Add();
             // Fixed heights (two lines here, three for the history info) keep the tables in place
             // whatever the text.
