@@ -49,7 +49,7 @@ public static class StudioTheme{public static readonly Color Ink=Color.FromArgb(
 /// The border is drawn at Width-1/Height-1 so its right and bottom edges fall inside the client
 /// area.
 /// </summary>
-internal sealed class StudioCard:Panel{public StudioCard(){DoubleBuffered=true;BackColor=Color.White;Padding=new Padding(14);}protected override void OnPaint(PaintEventArgs e){base.OnPaint(e);using(var p=new Pen(StudioTheme.Border))e.Graphics.DrawRectangle(p,0,0,Width-1,Height-1);}}
+internal sealed class StudioCard:Panel{public StudioCard(){DoubleBuffered=true;ResizeRedraw=true;BackColor=Color.White;Padding=new Padding(14);}protected override void OnPaint(PaintEventArgs e){base.OnPaint(e);using(var p=new Pen(StudioTheme.Border))e.Graphics.DrawRectangle(p,0,0,Width-1,Height-1);}}
 /// <summary>
 /// `left` and `right` are the zoom window as fractions (0..1) of the frame's columns. A value of -1
 /// for `drag` or `cursor` means none.

@@ -47,8 +47,8 @@ namespace PC_MAIN {
   }
   public void Disconnect(string ip){lock(gate){NodeConnection c;if(connections.TryGetValue(ip,out c))c.Close();}}
   public Task SetRate(string ip,uint hz){lock(gate){NodeConnection c;if(!connections.TryGetValue(ip,out c))throw new System.IO.IOException("节点离线。");return c.SetRateAsync(hz);}}
-  public void StartRecording(string folder,string test,string who,string notes,AcquisitionProject project=null){lock(gate){if(recorder!=null||draining)throw new InvalidOperationException("已有记录任务。");if(!connections.Values.Any(c=>c.Node.Snapshot(false).Fresh))throw new InvalidOperationException("至少收到一台采集板的有效数据后再开始记录。");if(project==null)project=new AcquisitionProject();
-    project.Nodes=nodes.Values.Select(n=>n.Profile).ToList();recorder=new RecordingSession(folder,test,who,notes,project);lastRecorder=recorder;}Notice("开始原始记录："+recorder.DirectoryPath);}
+  public void StartRecording(string folder,string test,string who,string notes,AcquisitionProject project=null){RecordingSession started;lock(gate){if(recorder!=null||draining)throw new InvalidOperationException("已有记录任务。");if(!connections.Values.Any(c=>c.Node.Snapshot(false).Fresh))throw new InvalidOperationException("至少收到一台采集板的有效数据后再开始记录。");if(project==null)project=new AcquisitionProject();
+    project.Nodes=nodes.Values.Select(n=>n.Profile).ToList();recorder=new RecordingSession(folder,test,who,notes,project);lastRecorder=recorder;started=recorder;}Notice("开始原始记录："+started.DirectoryPath);}
   /// <summary>
   /// While a stop is in progress, repeat calls return the same task. Draining keeps recording and
   /// parameter edits locked until it ends.

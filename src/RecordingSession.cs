@@ -148,7 +148,8 @@ namespace PC_MAIN
             }
             catch (Exception ex)
             {
-                Error = ex.Message;
+                // Set under Add's lock, so an Add either sees Error or has enqueued before the drain.
+                lock (gate) Error = ex.Message;
                 if (current != null) { Interlocked.Add(ref lost, current.Packet.Count); current.Node.AddRecordLoss(current.Packet.Count); }
                 CaptureItem rest;
                 // Everything still queued is counted as lost. From now on, Add sees Error and
