@@ -286,7 +286,7 @@ namespace PC_MAIN
         {
             if (closing) return;
             bool open = client != null && client.IsOpen;
-            bool is_demo = open && demo.Checked;
+            bool isDemo = open && demo.Checked;
             connectButton.Text = open ? "断开连接" : "连接设备";
             connectButton.Enabled = !busy;
             refreshButton.Enabled = !busy && !open;
@@ -299,13 +299,13 @@ namespace PC_MAIN
             localIP.Enabled = gateway.Enabled = serverIP.Enabled = serverPort.Enabled = exportButton.Enabled = importButton.Enabled = !busy;
             subtitle.Text = demo.Checked ? "演示模式 · 模拟数据，不连接实际设备" : "USB 网络参数配置 · AD7779 八通道以太网采集板";
             subtitle.ForeColor = demo.Checked ? Color.FromArgb(255, 206, 109) : Color.FromArgb(174, 191, 211);
-            connectionState.Text = is_demo ? "● 演示设备已连接" : open ? "● 串口已打开" : "● 未连接设备";
-            connectionState.ForeColor = is_demo ? Amber : open ? Green : Muted;
+            connectionState.Text = isDemo ? "● 演示设备已连接" : open ? "● 串口已打开" : "● 未连接设备";
+            connectionState.ForeColor = isDemo ? Amber : open ? Green : Muted;
             // The branches are checked in priority order: not connected, then a failed answer,
             // then a successful read, then no read yet.
             deviceState.Text = !open ? "尚未连接 · 等待 USB 配置"
                 : responseUnconfirmed ? "设备应答未确认 · 请重试读取"
-                : lastReadAt.HasValue ? (is_demo ? "演示设备已响应（模拟）" : "最近读取成功 · 设备曾应答")
+                : lastReadAt.HasValue ? (isDemo ? "演示设备已响应（模拟）" : "最近读取成功 · 设备曾应答")
                 : "串口已打开 · 等待设备应答";
             // Amber means a failed answer on an open port. Green needs an open port and at least
             // one successful read.

@@ -32,7 +32,7 @@ namespace PC_MAIN {
     // close the late client and exit. Unknown IPs are refused once 16 nodes exist, and otherwise
     // get a default profile.
     lock(gate){if(!object.ReferenceEquals(listener,owned)){c.Close();return;}if(connections.Count>=16||connections.ContainsKey(ip)||(nodes.Count>=16&&!nodes.ContainsKey(ip))){c.Close();Notice("拒绝连接 "+ip+"：节点已在线，或已达到 16 节点上限。");continue;}AcquisitionNode n;if(!nodes.TryGetValue(ip,out n)){n=new AcquisitionNode(NodeProfile.Create(ip));nodes.Add(ip,n);}int session=Interlocked.Increment(ref nextSession);n.Open(session);var conn=new NodeConnection(c,n,session);connections.Add(ip,conn);var task=RunConnection(ip,conn);receives.Add(task);receives.RemoveAll(t=>t.IsCompleted);}Notice("节点上线："+ip);}
-    catch(Exception ex){if(c!=null)c.Close();bool owned_now=false;lock(gate){owned_now=object.ReferenceEquals(listener,owned);}if(!owned_now)return;Notice("监听异常："+ex.Message);}}
+    catch(Exception ex){if(c!=null)c.Close();bool ownedNow=false;lock(gate){ownedNow=object.ReferenceEquals(listener,owned);}if(!ownedNow)return;Notice("监听异常："+ex.Message);}}
   }
   /// <summary>
   /// Yielding makes the call return at once, so the connection does not start running while

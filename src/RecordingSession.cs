@@ -88,10 +88,10 @@ namespace PC_MAIN
         {
             NodeProfile profile;
             if (!profiles.TryGetValue(item.Node.IP, out profile)) { profile = item.Node.Profile; profiles.Add(profile.IP, profile); }
-            string optional = "node_" + profile.IP.Replace('.', '_') + "_" + segment.ToString("D4") + ".ad7d.partial";
-            string optionalPath = Path.Combine(DirectoryPath, optional);
+            string partialName = "node_" + profile.IP.Replace('.', '_') + "_" + segment.ToString("D4") + ".ad7d.partial";
+            string partialPath = Path.Combine(DirectoryPath, partialName);
             // CreateNew throws if the segment file already exists rather than overwriting it.
-            var file = new FileStream(optionalPath, FileMode.CreateNew, FileAccess.Write, FileShare.Read, 1 << 20, FileOptions.SequentialScan);
+            var file = new FileStream(partialPath, FileMode.CreateNew, FileAccess.Write, FileShare.Read, 1 << 20, FileOptions.SequentialScan);
             try
             {
                 var writer = new BinaryWriter(file, Encoding.UTF8);
@@ -101,7 +101,7 @@ namespace PC_MAIN
                 byte[] metadata = ProjectFiles.Bytes(new CaptureHeader { TestName = testName, Operator = operatorName, Notes = notes, NodeIP = profile.IP, Profile = profile.Clone(), Rosette = rosette, CreatedUtc = DateTime.UtcNow });
                 if (metadata.Length > 1 << 20) throw new InvalidDataException("记录元数据超过 1 MiB。");
                 writer.Write(metadata.Length); writer.Write(metadata); writer.Write(AdcProtocol.Crc32(metadata, 0, metadata.Length));
-                return new CaptureSink { File = file, Writer = writer, Path = optionalPath, Segment = segment };
+                return new CaptureSink { File = file, Writer = writer, Path = partialPath, Segment = segment };
             }
             catch { file.Dispose(); throw; }
         }
