@@ -101,7 +101,7 @@ namespace PC_MAIN
             {
                 // Packets from other sessions, other types, or a closed node are ignored and raise
                 // no alarms.
-                if (!Connected || p.Session != Session || p.Type != 1) return 0;
+                if (!Connected || p.Session != Session || p.Type != PacketType.Adc) return 0;
                 long before = timeline.Missing;
                 timeline.Apply(p);
                 // The first packet after Open only sets the baseline for the device drop counter.

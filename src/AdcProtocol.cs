@@ -98,8 +98,8 @@ namespace PC_MAIN
                 // frames must carry sets and type 2 frames none.
                 bool valid = buffer[start + 4] == 3 && buffer[start + 6] == 36 &&
                     len >= 40 && len <= 1024 && count24 <= 41 && len == 40 + count24 * 24 &&
-                    rate != 0 && rate <= 16000 && (type == 1 || type == 2) &&
-                    (type != 1 || count24 != 0) && (type != 2 || count24 == 0);
+                    rate != 0 && rate <= 16000 && (type == PacketType.Adc || type == 2) &&
+                    (type != PacketType.Adc || count24 != 0) && (type != 2 || count24 == 0);
                 // Advancing one byte rather than len lets a real frame starting inside a rejected
                 // one still be found. BadFrames counts rejected sync matches.
                 if (!valid) { BadFrames++; start++; continue; }

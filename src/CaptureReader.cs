@@ -116,7 +116,7 @@ namespace PC_MAIN
                 Action<AdcPacket> writeRows = delegate(AdcPacket p)
                 {
                     // Only type 1 packets produce rows. Other types are skipped.
-                    if (p.Type != 1) return;
+                    if (p.Type != PacketType.Adc) return;
                     timeline.Apply(p);
                     for (int i = 0; i < p.Count; i++)
                     {

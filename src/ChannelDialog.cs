@@ -95,7 +95,7 @@ namespace PC_MAIN
             // Type 1 frames must carry at least one sample block and type 2 frames none, as
             // AdcProtocol.Feed requires. At most 41 blocks are allowed, so the length is at most
             // 40+41*24 = 1024 and fits the 16-bit length field.
-            if(count>41||packet.Rate==0||packet.Rate>16000||(packet.Type!=1&&packet.Type!=2)||(packet.Type==1&&count==0)||(packet.Type==2&&count!=0))throw new ArgumentException("模拟帧参数无效。");
+            if(count>41||packet.Rate==0||packet.Rate>16000||(packet.Type!=PacketType.Adc&&packet.Type!=2)||(packet.Type==PacketType.Adc&&count==0)||(packet.Type==2&&count!=0))throw new ArgumentException("模拟帧参数无效。");
             // Byte 6 is set to 36, the header size; sample data starts at that offset.
             byte[] frame=new byte[length];frame[0]=0xA7;frame[1]=0x79;frame[2]=0x56;frame[3]=0x32;frame[4]=3;frame[5]=packet.Type;frame[6]=36;frame[7]=packet.Board;
             frame[8]=(byte)length;frame[9]=(byte)(length>>8);Put32(frame,12,packet.Sequence);Put32(frame,16,packet.FirstSample);Put32(frame,20,packet.Rate);Put32(frame,24,packet.Drops);Put32(frame,28,packet.AdcRate);

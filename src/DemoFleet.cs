@@ -136,7 +136,7 @@ namespace PC_MAIN
                                 double time = (sample + index) / (double)rate;
                                 values[index * 8 + channel] = unchecked((int)(100000 * Math.Sin(time * (channel + 1) * 3.1 + number * .15) + 12000 * Math.Sin(time * 83 + channel) + channel * 1200));
                             }
-                        byte[] data = WireFrames.Encode(new AdcPacket { Type = 1, Board = (byte)number, Rate = rate, AdcRate = rate, FirstSample = sample, Sequence = sequence++, Samples = values });
+                        byte[] data = WireFrames.Encode(new AdcPacket { Type = PacketType.Adc, Board = (byte)number, Rate = rate, AdcRate = rate, FirstSample = sample, Sequence = sequence++, Samples = values });
                         await stream.WriteAsync(data, 0, data.Length).ConfigureAwait(false);
                         sample += (uint)samples;
                         toSend -= samples;

@@ -41,7 +41,7 @@ namespace PC_MAIN {
   async Task RunConnection(string ip,NodeConnection connection){await Task.Yield();
    // Only type 1 packets are checked against limits; the result is a channel bit mask. The
    // recorder is read and written to under one lock, so a stop cannot slip in between.
-   await connection.RunAsync(p=>{int exceeded=p.Type==1?connection.Node.Accept(p):0;RecordingSession r;lock(gate){r=recorder;if(r!=null)r.Add(connection.Node,p);}if(exceeded!=0)Notice("通道超限："+ip+"，通道掩码 0x"+exceeded.ToString("X2"));},m=>Notice(ip+"："+m)).ConfigureAwait(false);
+   await connection.RunAsync(p=>{int exceeded=p.Type==PacketType.Adc?connection.Node.Accept(p):0;RecordingSession r;lock(gate){r=recorder;if(r!=null)r.Add(connection.Node,p);}if(exceeded!=0)Notice("通道超限："+ip+"，通道掩码 0x"+exceeded.ToString("X2"));},m=>Notice(ip+"："+m)).ConfigureAwait(false);
    // The entry is removed only if it still belongs to this connection.
    lock(gate){NodeConnection cur;if(connections.TryGetValue(ip,out cur)&&object.ReferenceEquals(cur,connection))connections.Remove(ip);}Notice("节点离线："+ip);
   }
