@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Runtime.Serialization.Json;
 using System.Text;
 
 namespace PC_MAIN
@@ -37,8 +39,7 @@ namespace PC_MAIN
                     throw new InvalidDataException("标定元数据 CRC 校验失败。");
                 using (MemoryStream ms = new MemoryStream(meta))
                 {
-                    System.Runtime.Serialization.Json.DataContractJsonSerializer serializer =
-                        new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(CaptureHeader));
+                    DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(CaptureHeader));
                     Header = (CaptureHeader)serializer.ReadObject(ms);
                 }
                 if (Header == null || Header.Format != 1 || Header.Profile == null) throw new InvalidDataException("记录版本不支持。");
@@ -104,14 +105,13 @@ namespace PC_MAIN
         public void ExportCsv(string output, System.Threading.CancellationToken cancel)
         {
             string temp = output + ".partial";
-            ChannelScale[] scale = System.Linq.Enumerable.ToArray(
-                System.Linq.Enumerable.Select(Header.Profile.Channels, c => new ChannelScale(c)));
+            ChannelScale[] scale = Header.Profile.Channels.Select(c => new ChannelScale(c)).ToArray();
             SampleTimeline timeline = new SampleTimeline();
             using (StreamWriter writer = new StreamWriter(temp, false, new UTF8Encoding(true), 1 << 20))
             {
                 writer.WriteLine("# Test=" + Clean(Header.TestName) + "; Node=" + Header.NodeIP +
                     "; UTC=packet receive time; elapsed=per-connection nominal sample clock; no cross-node sync");
-                writer.WriteLine("# Channel units=" + string.Join(";", System.Linq.Enumerable.Select(Header.Profile.Channels, c => Clean(c.Name) + ":" + c.Unit)));
+                writer.WriteLine("# Channel units=" + string.Join(";", Header.Profile.Channels.Select(c => Clean(c.Name) + ":" + c.Unit)));
                 writer.WriteLine("HostReceiveUtc,Connection,Packet,Sample,ElapsedSeconds,Rate,AdcRate,DeviceDrops,ADCStatus,Discontinuity,Raw1,Raw2,Raw3,Raw4,Raw5,Raw6,Raw7,Raw8,Value1,Value2,Value3,Value4,Value5,Value6,Value7,Value8");
                 Action<AdcPacket> writeRows = delegate(AdcPacket p)
                 {
@@ -145,8 +145,8 @@ namespace PC_MAIN
             if (Incomplete) throw new InvalidDataException("文件末尾不完整，完整数据已导出到 " + temp + "；请核查记录中断原因。");
             // File.Replace needs an existing target and File.Move fails on one, so the choice
             // depends on whether the output exists.
-            if (System.IO.File.Exists(output)) System.IO.File.Replace(temp, output, null);
-            else System.IO.File.Move(temp, output);
+            if (File.Exists(output)) File.Replace(temp, output, null);
+            else File.Move(temp, output);
             ProjectFiles.Save(output + ".metadata.json", Header);
         }
 

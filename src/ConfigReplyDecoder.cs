@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+
 namespace PC_MAIN
 {
     internal sealed class ConfigReplyDecoder
@@ -10,14 +13,14 @@ namespace PC_MAIN
         /// <summary>
         /// A partial frame stays buffered for the next call.
         /// </summary>
-        public System.Collections.Generic.List<byte[]> Push(byte[] bytes, int count)
+        public List<byte[]> Push(byte[] bytes, int count)
         {
             if (bytes == null)
-                throw new System.ArgumentNullException("bytes");
+                throw new ArgumentNullException("bytes");
             if (count < 0 || count > bytes.Length)
-                throw new System.ArgumentOutOfRangeException("count");
+                throw new ArgumentOutOfRangeException("count");
 
-            System.Collections.Generic.List<byte[]> replies = new System.Collections.Generic.List<byte[]>();
+            List<byte[]> replies = new List<byte[]>();
             for (int i = 0; i < count; i++)
             {
                 buffered.Add(bytes[i]);
@@ -49,6 +52,6 @@ namespace PC_MAIN
             return replies;
         }
 
-        private readonly System.Collections.Generic.List<byte> buffered = new System.Collections.Generic.List<byte>();
+        private readonly List<byte> buffered = new List<byte>();
     }
 }

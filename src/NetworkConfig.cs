@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Runtime.Serialization;
+using System.Runtime.Serialization.Json;
 
 namespace PC_MAIN
 {
@@ -113,7 +114,7 @@ namespace PC_MAIN
         {
             config.Validate();
             using (FileStream stream = File.Create(filename))
-                new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(NetworkConfig))
+                new DataContractJsonSerializer(typeof(NetworkConfig))
                     .WriteObject(stream, config);
         }
 
@@ -121,7 +122,7 @@ namespace PC_MAIN
         {
             NetworkConfig config;
             using (FileStream stream = File.OpenRead(filename))
-                config = (NetworkConfig)new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(NetworkConfig))
+                config = (NetworkConfig)new DataContractJsonSerializer(typeof(NetworkConfig))
                     .ReadObject(stream);
             // The file may hold a JSON null.
             if (config == null) throw new InvalidDataException("配置文件内容为空。");

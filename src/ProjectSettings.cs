@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 
@@ -50,7 +51,7 @@ namespace PC_MAIN
             if (!Enum.IsDefined(typeof(MeasurementMode), Mode)) throw new ArgumentException("未知测量模式。");
             if (string.IsNullOrWhiteSpace(Name) || Name.Length > 48) throw new ArgumentException("通道名称不能为空且不超过 48 字。");
             double[] values = new[] { MicrovoltsPerCount, InputOffsetUv, GaugeFactor, Excitation, GaugeOhms, LeadOhms, Polarity, LinearSlope, LinearOffset, ZeroRaw, YoungGpa, Poisson, AlarmLow, AlarmHigh };
-            if (System.Linq.Enumerable.Any(values, v => !Finite(v))) throw new ArgumentException("参数必须为有限数值。");
+            if (values.Any(v => !Finite(v))) throw new ArgumentException("参数必须为有限数值。");
             // Poisson must lie strictly inside (-1, 0.5), and Polarity must be exactly 1 or -1.
             if (MicrovoltsPerCount <= 0 || Excitation <= 0 || GaugeFactor <= 0 || GaugeOhms <= 0 || LeadOhms < 0 ||
                 YoungGpa <= 0 || Poisson <= -1 || Poisson >= 0.5 || (Polarity != 1 && Polarity != -1))
@@ -86,8 +87,8 @@ namespace PC_MAIN
         public static NodeProfile Create(string ip)
         {
             return new NodeProfile { IP = ip, Name = "采集板 " + ip,
-                Channels = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(
-                    System.Linq.Enumerable.Range(1, 8), n => new ChannelProfile { Name = "CH" + n })) };
+                Channels = Enumerable.Range(1, 8).Select(
+                    n => new ChannelProfile { Name = "CH" + n }).ToArray() };
         }
         /// <summary>
         /// Channels are copied one by one so edits to the copy do not reach the original. Channels
@@ -96,7 +97,7 @@ namespace PC_MAIN
         public NodeProfile Clone()
         {
             NodeProfile copy = (NodeProfile)MemberwiseClone();
-            copy.Channels = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(Channels, c => c.Clone()));
+            copy.Channels = Channels.Select(c => c.Clone()).ToArray();
             return copy;
         }
         public void Validate()
@@ -170,8 +171,7 @@ namespace PC_MAIN
             // each IP.
             foreach (NodeProfile node in Nodes) node.Validate();
             if (Rosette != null) Rosette.Validate();
-            if (System.Linq.Enumerable.Count(System.Linq.Enumerable.Distinct(
-                    System.Linq.Enumerable.Select(Nodes, n => n.IP))) != Nodes.Count)
+            if (Nodes.Select(n => n.IP).Distinct().Count() != Nodes.Count)
                 throw new ArgumentException("节点 IP 不能重复。");
         }
     }
