@@ -39,7 +39,7 @@ namespace PC_MAIN
         public async Task OpenAsync()
         {
             if (demo) { Log("演示设备已连接，所有数据均为模拟数据。"); return; }
-            await Task.Run(() => this.port.Open()).ConfigureAwait(false);
+            await Task.Run(() => port.Open()).ConfigureAwait(false);
             Log("串口已打开：115200 / 8N1 / 无流控");
         }
 
@@ -54,7 +54,7 @@ namespace PC_MAIN
                 await Task.Delay(40).ConfigureAwait(false);
                 return;
             }
-            await Task.Run(() => this.port.Write(bytes, 0, bytes.Length)).ConfigureAwait(false);
+            await Task.Run(() => port.Write(bytes, 0, bytes.Length)).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -86,43 +86,42 @@ namespace PC_MAIN
                 var frame = await response.Task.ConfigureAwait(false);
                 return NetworkConfig.FromReadFrame(frame);
             }
-            finally { lock (gate) { if (object.ReferenceEquals(this.pending, response)) this.pending = null; } }
+            finally { lock (gate) { if (object.ReferenceEquals(pending, response)) pending = null; } }
         }
 
         public async Task<NetworkConfig> ReadAsync()
         {
-            await this.operations.WaitAsync().ConfigureAwait(false);
-            try { return await this.ReadCoreAsync().ConfigureAwait(false); }
-            finally { this.operations.Release(); }
+            await operations.WaitAsync().ConfigureAwait(false);
+            try { return await ReadCoreAsync().ConfigureAwait(false); }
+            finally { operations.Release(); }
         }
 
         public async Task<NetworkConfig> SaveVerifiedAsync(NetworkConfig config)
         {
             byte[] expected = config.ToWriteFrame();
-            await this.operations.WaitAsync().ConfigureAwait(false);
+            await operations.WaitAsync().ConfigureAwait(false);
             try
             {
-                await this.SendAsync(expected).ConfigureAwait(false);
+                await SendAsync(expected).ConfigureAwait(false);
                 // Mirrors a real save: the read-back will return exactly what was written.
                 if (demo) { var sim=(byte[])expected.Clone(); sim[1]=0xA5; simulated=NetworkConfig.FromReadFrame(sim); }
                 await Task.Delay(250).ConfigureAwait(false);
-                NetworkConfig actual = await this.ReadCoreAsync().ConfigureAwait(false);
-                byte[] expectedFrame = config.ToWriteFrame();
+                NetworkConfig actual = await ReadCoreAsync().ConfigureAwait(false);
                 byte[] actualFrame = actual.ToWriteFrame();
                 // Only indexes 2 to 11 are compared. Byte 1 holds the command code, which differs
                 // between a write frame and a read reply.
-                for (int i = 2; i <= 11; i++) if (expectedFrame[i] != actualFrame[i]) throw new IOException("参数读回不一致，不能确认保存成功。请重新读取后检查。");
+                for (int i = 2; i <= 11; i++) if (expected[i] != actualFrame[i]) throw new IOException("参数读回不一致，不能确认保存成功。请重新读取后检查。");
                 return actual;
             }
-            finally { this.operations.Release(); }
+            finally { operations.Release(); }
         }
 
         public async Task RebootAsync()
         {
-            await this.operations.WaitAsync().ConfigureAwait(false);
+            await operations.WaitAsync().ConfigureAwait(false);
             // No reply is awaited; this returns once the command is written.
-            try { await this.SendAsync(NetworkConfig.Command(0xA6)).ConfigureAwait(false); }
-            finally { this.operations.Release(); }
+            try { await SendAsync(NetworkConfig.Command(0xA6)).ConfigureAwait(false); }
+            finally { operations.Release(); }
         }
 
         private void OnReceived(object sender, SerialDataReceivedEventArgs args)

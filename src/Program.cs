@@ -32,15 +32,14 @@ namespace PC_MAIN {
                         // the form still renders.
                         form.Opacity = 0;
                         form.ShowInTaskbar = false;
-                        string outputPath = preview;
-                        Directory.CreateDirectory(Path.GetDirectoryName(outputPath));
+                        Directory.CreateDirectory(Path.GetDirectoryName(preview));
                         // Shown fires after the first display, so the capture sees a laid-out
                         // window. Closing in finally ends Application.Run even on failure.
                         form.Shown += async (s, e) => {
                             try {
-                                await form.SavePreviewAsync(outputPath);
+                                await form.SavePreviewAsync(preview);
                             } catch (Exception exception) {
-                                File.WriteAllText(outputPath + ".error.txt", exception.ToString());
+                                File.WriteAllText(preview + ".error.txt", exception.ToString());
                                 Environment.ExitCode = 1;
                             } finally {
                                 form.Close();
