@@ -539,7 +539,7 @@ namespace PC_MAIN
             Text = "AD7779 采集板配置工具"; Font = new Font("Microsoft YaHei UI", 9f);
             // Extracting the icon can fail. The form then keeps the default icon.
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
-            BackColor = Color.FromArgb(243, 246, 250);
+            BackColor = StudioTheme.Background;
             ForeColor = Ink;
 
             var root = Table(1, 4);
